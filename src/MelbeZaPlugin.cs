@@ -1718,15 +1718,15 @@ namespace MelbeZa
                     RegisterPrefabInZNetScene(scene, bearSaddlePrefab);
                 }
 
-                EnsureBearSaddleRecipe(db, scene, bearSaddlePrefab);
+                bool recipeReady = EnsureBearSaddleRecipe(db, scene, bearSaddlePrefab);
 
                 int dbId = db.GetInstanceID();
                 // Known recipes are refreshed once per ObjectDB instance, so a new world or
-                // database gets the saddle recipe listed without a refresh every second.
-                if (customSaddleConfiguredDbId != dbId)
+                // database gets the saddle recipe listed without a refresh every second. The
+                // ObjectDB counts as done only once the recipe is there and a local player took it.
+                if (customSaddleConfiguredDbId != dbId && recipeReady && RefreshKnownRecipesForLocalPlayer())
                 {
                     customSaddleConfiguredDbId = dbId;
-                    RefreshKnownRecipesForLocalPlayer();
                 }
 
                 return bearSaddlePrefab;
@@ -1828,11 +1828,11 @@ namespace MelbeZa
             return hash1 + (hash2 * 1566083941);
         }
 
-        private static void EnsureBearSaddleRecipe(ObjectDB db, ZNetScene scene, GameObject customPrefab)
+        private static bool EnsureBearSaddleRecipe(ObjectDB db, ZNetScene scene, GameObject customPrefab)
         {
             if (db == null || scene == null || customPrefab == null)
             {
-                return;
+                return false;
             }
 
             FieldInfo recipesField = AccessTools.Field(typeof(ObjectDB), "m_recipes");
@@ -1840,7 +1840,7 @@ namespace MelbeZa
             if (recipes == null)
             {
                 Log.LogError("[lorralio-bear] ObjectDB.m_recipes was not found; Bear Saddle recipe cannot be added.");
-                return;
+                return false;
             }
 
             for (int i = 0; i < recipes.Count; i++)
@@ -1850,7 +1850,7 @@ namespace MelbeZa
                 // without this check the recipe would pile up.
                 if (existing != null && existing.name == BearSaddleRecipeName)
                 {
-                    return;
+                    return true;
                 }
             }
 
@@ -1870,7 +1870,7 @@ namespace MelbeZa
             if (customItem == null || bronzeNailsItem == null || bearHideItem == null || fineWoodItem == null || workbenchStation == null)
             {
                 Log.LogWarning("[lorralio-bear] Bear Saddle recipe waiting for resources/station. BronzeNails=" + (bronzeNailsItem != null) + ", BearHide=" + (bearHideItem != null) + ", FineWood=" + (fineWoodItem != null) + ", Workbench=" + (workbenchStation != null));
-                return;
+                return false;
             }
 
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
@@ -1892,6 +1892,7 @@ namespace MelbeZa
 
             recipes.Add(recipe);
             Log.LogInfo("[lorralio-bear] 1.2.0 Bear Saddle recipe added: 20 Bronze Nails + 5 " + bearHide.name + " + 10 Fine Wood at Workbench.");
+            return true;
         }
 
         private static GameObject ResolveItemPrefab(ObjectDB db, params string[] prefabNames)
@@ -1991,12 +1992,12 @@ namespace MelbeZa
             }
         }
 
-        private static void RefreshKnownRecipesForLocalPlayer()
+        private static bool RefreshKnownRecipesForLocalPlayer()
         {
             Player player = Player.m_localPlayer;
             if (player == null)
             {
-                return;
+                return false;
             }
 
             string[] names = new string[] { "UpdateKnownRecipesList", "UpdateKnownRecipes" };
@@ -2009,7 +2010,7 @@ namespace MelbeZa
                     if (method != null && method.GetParameters().Length == 0)
                     {
                         method.Invoke(player, null);
-                        break;
+                        return true;
                     }
                 }
                 catch
@@ -2017,6 +2018,8 @@ namespace MelbeZa
                     // Keep recipe refresh non-fatal.
                 }
             }
+
+            return false;
         }
 
         private static bool SetupBearRiding(
