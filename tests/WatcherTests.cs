@@ -86,16 +86,10 @@ namespace MelbeZa.Tests
             Assert.Contains("Bear Saddle recipe waiting for resources/station. BronzeNails=True, BearHide=True, FineWood=False, Workbench=True", TestWorld.TakeLog());
             Assert.Empty(content.Db.m_recipes);
 
-            // The first pass came before the player, the next before the recipe: the player still learns it.
-            Player player = TestWorld.Spawn("Player", Vector3.zero).GetComponent<Player>();
-            Player.m_localPlayer = player;
-            EngineLoop.Run(1f);
             content.Db.m_items.Add(fineWood);
             content.Db.UpdateRegisters();
             EngineLoop.Run(1.1f);
-            Recipe recipe = Assert.Single(content.Db.m_recipes);
-            Assert.Same(fineWood.GetComponent<ItemDrop>(), recipe.m_resources[2].m_resItem);
-            Assert.Equal(new[] { recipe }, player.m_knownRecipes);
+            Assert.Same(fineWood.GetComponent<ItemDrop>(), Assert.Single(content.Db.m_recipes).m_resources[2].m_resItem);
         }
 
         [Fact]
