@@ -1275,15 +1275,13 @@ namespace MelbeZa
             Transform existing = FindChildRecursive(visual, SaddleVisualName);
             if (existing != null)
             {
-                Transform attachScaleRef = prefabAttach;
-                Transform bearRef = tameable.gameObject.transform;
-                existing.localScale = attachScaleRef.localScale;
-                existing.position = anchor.position + (bearRef.up * -0.05f) + (bearRef.forward * -0.15f) + (bearRef.right * 0.02f);
+                Transform bearTransform = tameable.gameObject.transform;
+                existing.localScale = prefabAttach.localScale;
+                existing.position = anchor.position + (bearTransform.up * -0.05f) + (bearTransform.forward * -0.15f) + (bearTransform.right * 0.02f);
                 // The order of rotations matters, because quaternion multiplication does not
                 // commute. The offsets are in metres: 0.05 down, 0.15 back and 0.02 right along
                 // the bear's axes.
-                Quaternion visualRotation = bearRef.rotation * attachScaleRef.localRotation * Quaternion.Euler(270f, 0f, 90f) * Quaternion.AngleAxis(-90f, Vector3.forward) * Quaternion.AngleAxis(90f, Vector3.right);
-                existing.rotation = visualRotation;
+                existing.rotation = bearTransform.rotation * prefabAttach.localRotation * Quaternion.Euler(270f, 0f, 90f) * Quaternion.AngleAxis(-90f, Vector3.forward) * Quaternion.AngleAxis(90f, Vector3.right);
                 saddleVisualCache[bearId] = existing.gameObject;
                 return existing.gameObject;
             }
@@ -1311,15 +1309,13 @@ namespace MelbeZa
                 }
             }
 
-            Transform attachScale = prefabAttach;
-            Vector3 attachVisualScale = attachScale.localScale;
+            Vector3 attachVisualScale = prefabAttach.localScale;
 
             visualClone.transform.localScale = attachVisualScale;
 
             Transform bear = tameable.gameObject.transform;
             visualClone.transform.position = anchor.position + (bear.up * -0.05f) + (bear.forward * -0.15f) + (bear.right * 0.02f);
-            Quaternion clonedVisualRotation = bear.rotation * attachScale.localRotation * Quaternion.Euler(270f, 0f, 90f) * Quaternion.AngleAxis(-90f, Vector3.forward) * Quaternion.AngleAxis(90f, Vector3.right);
-            visualClone.transform.rotation = clonedVisualRotation;
+            visualClone.transform.rotation = bear.rotation * prefabAttach.localRotation * Quaternion.Euler(270f, 0f, 90f) * Quaternion.AngleAxis(-90f, Vector3.forward) * Quaternion.AngleAxis(90f, Vector3.right);
 
             Renderer[] renderers = visualClone.GetComponentsInChildren<Renderer>(true);
             for (int i = 0; i < renderers.Length; i++)
