@@ -430,7 +430,7 @@ namespace MelbeZa
 
                 // The saddle's character, network view and AI references are filled in before
                 // Interact, because the cloned Sadle may hold references to the Lox or null.
-                MelbeZaPlugin.PrepareBearSaddleRuntimeRefs(saddle, saddle.GetComponentInParent<Tameable>() != null ? saddle.GetComponentInParent<Tameable>().gameObject : null);
+                PrepareBearSaddleRuntimeRefs(saddle, saddle.GetComponentInParent<Tameable>() != null ? saddle.GetComponentInParent<Tameable>().gameObject : null);
                 MethodInfo[] methods = saddle.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 for (int i = 0; i < methods.Length; i++)
                 {
@@ -498,7 +498,7 @@ namespace MelbeZa
                 Tameable tameable = saddle.GetComponentInParent<Tameable>();
                 GameObject bear = tameable != null ? tameable.gameObject : null;
 
-                MelbeZaPlugin.PrepareBearSaddleRuntimeRefs(saddle, bear);
+                PrepareBearSaddleRuntimeRefs(saddle, bear);
 
                 BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
                 FieldInfo attachPointField = saddle.GetType().GetField("m_attachPoint", flags);
@@ -1655,7 +1655,7 @@ namespace MelbeZa
             return foods;
         }
 
-        private static UnityEngine.GameObject EnsureDedicatedBearSaddle(ObjectDB db, ZNetScene scene)
+        private static GameObject EnsureDedicatedBearSaddle(ObjectDB db, ZNetScene scene)
         {
             if (db == null || scene == null || Instance == null)
             {
