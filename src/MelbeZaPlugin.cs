@@ -1021,11 +1021,11 @@ namespace MelbeZa
             bool raw;
             // These method names are tried in order, and the first one to report true decides.
             // Methods that are missing or report false fall through to the ZDO keys.
-            string[] propertyNames = new string[] { "HaveSaddle", "HasSaddle", "IsSaddled" };
+            string[] methodNames = new string[] { "HaveSaddle", "HasSaddle", "IsSaddled" };
 
-            for (int i = 0; i < propertyNames.Length; i++)
+            for (int i = 0; i < methodNames.Length; i++)
             {
-                if (TryInvokeBoolNoArgs(tameable, propertyNames[i], out raw))
+                if (TryInvokeBoolNoArgs(tameable, methodNames[i], out raw))
                 {
                     if (raw)
                     {
@@ -2079,18 +2079,17 @@ namespace MelbeZa
                 }
 
                 Transform bearTransform = bear.transform;
-                // These are world positions built from the prefab's pose, not local offsets.
-                // SetParent with worldPositionStays turns them into local positions under the
-                // bear.
-                Vector3 saddleLocalOffset =
+                // These are world positions built from the prefab's pose. SetParent with
+                // worldPositionStays turns them into local positions under the bear.
+                Vector3 saddlePosition =
                     (bearAnchor.position +
                      (bearTransform.up * -0.1f) +
                      (bearTransform.forward * 1.2f) +
                      (bearTransform.right * 0.6f));
 
-                Quaternion saddleLocalRotation = bearTransform.rotation;
+                Quaternion saddleRotation = bearTransform.rotation;
 
-                Vector3 mountLocalOffset =
+                Vector3 mountPosition =
                     (bearAnchor.position +
                      (bearTransform.up * CubScale) +
                      (bearTransform.forward * 0.3f) +
@@ -2139,8 +2138,8 @@ namespace MelbeZa
 
                 // Keep the logical saddle nested under Bjorn. It can handle network/ZDO/control logic, but its renderer is removed and it stays invisible.
                 saddleClone.transform.SetParent(bear.transform, true);
-                saddleClone.transform.position = saddleLocalOffset;
-                saddleClone.transform.rotation = saddleLocalRotation;
+                saddleClone.transform.position = saddlePosition;
+                saddleClone.transform.rotation = saddleRotation;
                 saddleClone.transform.localScale = Vector3.one;
                 // The use range is widened to 12 so Interact still accepts the rider despite the
                 // large body and the offset saddle position.
@@ -2158,8 +2157,8 @@ namespace MelbeZa
                 // An existing mount point is moved again on every setup, so repeated configuration
                 // does not stack offsets.
                 mountPoint.SetParent(bear.transform, true);
-                mountPoint.position = mountLocalOffset;
-                mountPoint.rotation = saddleLocalRotation;
+                mountPoint.position = mountPosition;
+                mountPoint.rotation = saddleRotation;
                 mountPoint.localScale = Vector3.one;
 
                 SetFieldIfPresent(saddleClone, "m_attachPoint", mountPoint);
