@@ -1272,10 +1272,10 @@ namespace MelbeZa
                 anchor = visual;
             }
 
+            Transform bearTransform = tameable.gameObject.transform;
             Transform existing = FindChildRecursive(visual, SaddleVisualName);
             if (existing != null)
             {
-                Transform bearTransform = tameable.gameObject.transform;
                 existing.localScale = prefabAttach.localScale;
                 existing.position = anchor.position + (bearTransform.up * -0.05f) + (bearTransform.forward * -0.15f) + (bearTransform.right * 0.02f);
                 // The order of rotations matters, because quaternion multiplication does not
@@ -1313,9 +1313,8 @@ namespace MelbeZa
 
             visualClone.transform.localScale = attachVisualScale;
 
-            Transform bear = tameable.gameObject.transform;
-            visualClone.transform.position = anchor.position + (bear.up * -0.05f) + (bear.forward * -0.15f) + (bear.right * 0.02f);
-            visualClone.transform.rotation = bear.rotation * prefabAttach.localRotation * Quaternion.Euler(270f, 0f, 90f) * Quaternion.AngleAxis(-90f, Vector3.forward) * Quaternion.AngleAxis(90f, Vector3.right);
+            visualClone.transform.position = anchor.position + (bearTransform.up * -0.05f) + (bearTransform.forward * -0.15f) + (bearTransform.right * 0.02f);
+            visualClone.transform.rotation = bearTransform.rotation * prefabAttach.localRotation * Quaternion.Euler(270f, 0f, 90f) * Quaternion.AngleAxis(-90f, Vector3.forward) * Quaternion.AngleAxis(90f, Vector3.right);
 
             Renderer[] renderers = visualClone.GetComponentsInChildren<Renderer>(true);
             for (int i = 0; i < renderers.Length; i++)
